@@ -1,0 +1,8 @@
+namespace Jalnovik.Extensions.Http;
+
+/// <summary>
+/// Holds no members and adds no behaviour to a pipeline.
+/// </summary>
+internal class AutoRefreshAccessTokenHandler
+{
+}

@@ -1,0 +1,6 @@
+using Microsoft.Extensions.Options;
+
+namespace Jalnovik.Extensions.Http;
+
+[OptionsValidator]
+public partial record class HttpClientSettingsValidator : IValidateOptions<HttpClientSettings> { }
