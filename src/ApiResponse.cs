@@ -3,6 +3,31 @@ using System.Text.Json.Serialization;
 namespace Jalnovik.Extensions.Http;
 
 /// <summary>
+/// Common base of the JSON envelopes; it adds no members of its own.
+/// </summary>
+public abstract record ApiJsonResponseMetadata;
+
+/// <summary>
+/// Envelope as read back from a wrapped response, where Result and Errors hold any JSON value;
+/// JalnovikApiJsonContext carries its metadata.
+/// </summary>
+public record ApiJsonResponse : ApiJsonResponseMetadata
+{
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+    public string Title { get; init; } = string.Empty;
+
+    public bool Succeeded { get; init; }
+
+    public int Status { get; init; }
+
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public object? Result { get; init; }
+
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public object? Errors { get; init; }
+}
+
+/// <summary>
 /// Success envelope with no payload; Succeeded defaults to true and Status to 200 unless the caller
 /// sets them.
 /// </summary>

@@ -84,10 +84,12 @@ public static class HttpClientBuilderUtils
 
         ConfigureHeaderPropagation(builder, httpClientOption, propagateHeaders);
         ConfigureRequestOptionHandler(builder, httpClientOption.HandlerOptions);
-        ConfigurePrimaryHandler(builder, httpClientOption);
         AddDelegatingHandlers(builder, httpClientOption.PerRequestHandlers);
         ConfigureResilience(builder, httpClientOption);
         AddDelegatingHandlers(builder, httpClientOption.PerRetryHandlers);
+        // Last, so the ZStandard handler sits next to the primary handler and the handlers above
+        // read decoded bodies.
+        ConfigurePrimaryHandler(builder, httpClientOption);
 
         return builder;
     }
