@@ -146,12 +146,9 @@ public static class HttpClientBuilderUtils
         {
             httpClientOption.SocketsHttpHandler.AutomaticDecompression |= DecompressionMethods.GZip | DecompressionMethods.Brotli;
 
-            // Only the lambda's parameter is reassigned; the handler passed in by the factory is
-            // left as the factory built it.
-            builder.UseSocketsHttpHandler((handler, provider) =>
-            {
-                handler = httpClientOption.SocketsHttpHandler;
-            });
+            // As above, the configured handler instance is the primary handler of every pipeline
+            // built for this client.
+            builder.ConfigurePrimaryHttpMessageHandler(() => httpClientOption.SocketsHttpHandler);
         }
         else
         {
@@ -186,9 +183,9 @@ public static class HttpClientBuilderUtils
 
     private static void ConfigureResilience(IHttpClientBuilder builder, HttpClientOptions httpClientOption)
     {
-        // HasFlag(None) is true for any value if None is zero, which would make this check return
-        // on every client.
-        if (httpClientOption.DisabledResilience || httpClientOption.Features.HasFlag(HttpResilienceFeatures.None))
+        // None is zero, so it is compared rather than tested with HasFlag, which is true for any
+        // value.
+        if (httpClientOption.DisabledResilience || httpClientOption.Features == HttpResilienceFeatures.None)
         {
             return;
         }

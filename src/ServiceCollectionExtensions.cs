@@ -29,6 +29,15 @@ public static class ServiceCollectionExtensions
         services.AddOptionsWithValidateOnStart<DefaultHttpClientOptions>().Configure(serviceOptions.ToAction());
         services.AddSingleton<IValidateOptions<DefaultHttpClientOptions>, DefaultHttpClientOptionsValidator>();
 
+        // The defaults add the ZStandard handler by type and, when asked, service discovery, so
+        // both must be registered here too.
+        services.AddJalnovikHandlers();
+
+        if (serviceOptions.AddServiceDiscovery)
+        {
+            services.AddServiceDiscovery();
+        }
+
         IHttpClientBuilder? httpClientBuilder = null;
 
         // The defaults callback applies to every client the factory creates, named or not.
@@ -36,11 +45,10 @@ public static class ServiceCollectionExtensions
             services,
             builder =>
             {
-                builder.ConfigureHttpClientBuilder(serviceOptions);
+                httpClientBuilder = builder.ConfigureHttpClientBuilder(serviceOptions);
             });
 
-        // The variable is never assigned, so this always returns null despite the non-nullable
-        // return type.
+        // The callback runs at once, so this is the builder of the defaults.
         return httpClientBuilder!;
     }
 
