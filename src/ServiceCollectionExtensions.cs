@@ -101,8 +101,9 @@ public static class ServiceCollectionExtensions
 
         foreach (HttpClientOptions httpClientOption in serviceOptions.HttpClientOptions)
         {
+            // A missing name registers under the empty name, so the settings check reports it.
             var httpClientBuilder = services.AddHttpClient(
-                httpClientOption.Name,
+                httpClientOption.Name ?? string.Empty,
                 httpClientOption.HttpClient.ToAction(httpClientOption.DefaultRequestHeaders));
 
             httpClientBuilder.ConfigureHttpClientBuilder(httpClientOption, serviceOptions.GlobalPropagateHttpHeaders);

@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -23,6 +24,12 @@ internal static class Loopback
         await app.StartAsync();
         return app;
     }
+
+    /// <summary>
+    /// Answers each request with its headers, one "name: value" a line.
+    /// </summary>
+    public static Task<WebApplication> StartEchoServerAsync() => StartServerAsync(app =>
+        app.MapGet("/", (HttpRequest request) => string.Join('\n', request.Headers.Select(header => $"{header.Key}: {header.Value}"))));
 
     public static Uri Address(this WebApplication app) => new(app.Urls.First());
 
