@@ -101,10 +101,10 @@ public static class ServiceCollectionExtensions
 
         foreach (HttpClientOptions httpClientOption in serviceOptions.HttpClientOptions)
         {
-            // A missing name registers under the empty name, so the settings check reports it.
+            // A missing name or template still registers, so the settings check reports it.
             var httpClientBuilder = services.AddHttpClient(
                 httpClientOption.Name ?? string.Empty,
-                httpClientOption.HttpClient.ToAction(httpClientOption.DefaultRequestHeaders));
+                httpClientOption.HttpClient.ToAction(httpClientOption.DefaultRequestHeaders) ?? (_ => { }));
 
             httpClientBuilder.ConfigureHttpClientBuilder(httpClientOption, serviceOptions.GlobalPropagateHttpHeaders);
             configuredClientBuilders.Add(httpClientBuilder);

@@ -34,6 +34,11 @@ public class SettingsValidationTests
             "Misconfigured: Name missing."
         },
         {
+            services => services.AddAndConfigureHttpClients(settings =>
+                settings.HttpClientOptions.Add(new HttpClientOptions { Name = "x" })),
+            "Misconfigured: HttpClient missing."
+        },
+        {
             services => services.ConfigureHttpClientDefaults(options => options.Timeout = TimeSpan.FromDays(1)),
             "Misconfigured: Timeout must be between"
         },
