@@ -78,8 +78,17 @@ public sealed class CachedResponseHandler : DelegatingHandler
       if (!this.options.ShouldCacheResponse(response)) { return response; }
 
       // The body is read fully into memory before the entry is stored; a cancelled or failed read
-      // throws before anything is cached.
-      var snapshot = await CachedHttpResponse.CreateAsync(response, cancellationToken).ConfigureAwait(false);
+      // releases the response and throws before anything is cached.
+      CachedHttpResponse snapshot;
+      try
+      {
+         snapshot = await CachedHttpResponse.CreateAsync(response, cancellationToken).ConfigureAwait(false);
+      }
+      catch
+      {
+         response.Dispose();
+         throw;
+      }
       // A non-null CreateEntryOptions result replaces the default options completely, including
       // the absolute expiration.
       var entryOptions =

@@ -138,17 +138,19 @@ public static class HttpClientBuilderUtils
             // stay on.
             httpClientOption.HttpClientPrimaryHandler.AutomaticDecompression |= DecompressionMethods.GZip | DecompressionMethods.Brotli;
 
-            // The same handler instance is returned on every call, so all handler pipelines built
-            // for this client share it.
-            builder.ConfigurePrimaryHttpMessageHandler(() => httpClientOption.HttpClientPrimaryHandler);
+            // The same handler instance is returned on every call, so the pipeline never expires:
+            // an expired pipeline would dispose the instance that the next one is built with.
+            builder.ConfigurePrimaryHttpMessageHandler(() => httpClientOption.HttpClientPrimaryHandler)
+                .SetHandlerLifetime(Timeout.InfiniteTimeSpan);
         }
         else if (httpClientOption.SocketsHttpHandler is not null)
         {
             httpClientOption.SocketsHttpHandler.AutomaticDecompression |= DecompressionMethods.GZip | DecompressionMethods.Brotli;
 
-            // As above, the configured handler instance is the primary handler of every pipeline
+            // As above, the configured handler instance is the primary handler of the one pipeline
             // built for this client.
-            builder.ConfigurePrimaryHttpMessageHandler(() => httpClientOption.SocketsHttpHandler);
+            builder.ConfigurePrimaryHttpMessageHandler(() => httpClientOption.SocketsHttpHandler)
+                .SetHandlerLifetime(Timeout.InfiniteTimeSpan);
         }
         else
         {

@@ -67,6 +67,8 @@ namespace Jalnovik.Extensions.Http
             {
                 newContent.Headers.ContentType = response.Content.Headers.ContentType;
             }
+            // The original content and its stream are released; the decoded copy replaces them.
+            response.Content.Dispose();
             response.Content = newContent;
             response.Content.Headers.ContentEncoding.Clear();
             return response;

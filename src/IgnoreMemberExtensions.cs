@@ -20,12 +20,13 @@ public static partial class IgnoreMemberExtensions
         // parameter node.
         var parameter = expression.Parameters[0];
 
-        // Properly nest the member access
-        var nestedMemberAccess = Expression.MakeMemberAccess(
-            expression.Body,
-            ((MemberExpression)nested.Body).Member);
+        // Properly nest the member access: boxing conversions to object are stepped through, and
+        // the nested member is looked up by name on the outer member's type
+        var nestedMemberAccess = Expression.PropertyOrField(
+            expression.Body is UnaryExpression { NodeType: ExpressionType.Convert } outer ? outer.Operand : expression.Body,
+            ((MemberExpression)(nested.Body is UnaryExpression { NodeType: ExpressionType.Convert } inner ? inner.Operand : nested.Body)).Member.Name);
 
-        var combinedExpr = Expression.Lambda<Func<T, object>>(nestedMemberAccess, parameter);
+        var combinedExpr = Expression.Lambda<Func<T, object>>(Expression.Convert(nestedMemberAccess, typeof(object)), parameter);
         return combinedExpr;
     }
 

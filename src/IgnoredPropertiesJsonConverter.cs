@@ -65,13 +65,14 @@ public class IgnoredPropertiesJsonConverter<T> : JsonConverter<T>
 
 
     /// <summary>
-    /// The UnaryExpression case covers value-type members boxed by the conversion to object. Only
-    /// the last member name is taken, so a chain like x.A.B yields "B".
+    /// The UnaryExpression case covers value-type members boxed by the conversion to object. A
+    /// chain like x.A.B yields "A.B".
     /// </summary>
     private string GetPropertyPath(Expression expression) => expression switch
     {
+        MemberExpression { Expression: MemberExpression parent } memberExpression => $"{GetPropertyPath(parent)}.{memberExpression.Member.Name}",
         MemberExpression memberExpression => memberExpression.Member.Name,
-        UnaryExpression { Operand: MemberExpression orMemberExpression } => orMemberExpression.Member.Name,
+        UnaryExpression { Operand: MemberExpression orMemberExpression } => GetPropertyPath(orMemberExpression),
         _ => throw new InvalidOperationException("Unsupported expression type for property path."),
     };
 
@@ -90,11 +91,11 @@ public class IgnoredPropertiesJsonConverter<T> : JsonConverter<T>
         // Uses the runtime type rather than T, so properties of derived types are written too.
         Type type = value.GetType();
 
-        // Handle simple value types
-        if (IsSimpleType(type))
+        // Handle simple value types and dictionaries
+        if (IsSimpleType(type) || value is IDictionary)
         {
             // Simple types go back through the serializer so the options' converters and number
-            // handling still apply to them.
+            // handling still apply to them; dictionaries keep their JSON object form.
             JsonSerializer.Serialize(writer, value, type, options);
             return;
         }
@@ -122,7 +123,8 @@ public class IgnoredPropertiesJsonConverter<T> : JsonConverter<T>
         // Handle complex objects
         writer.WriteStartObject();
 
-        foreach (var property in type.GetProperties())
+        // Indexers and write-only properties have no value to write.
+        foreach (var property in type.GetProperties().Where(p => p.CanRead && p.GetIndexParameters().Length == 0))
         {
             string propertyName = options.PropertyNamingPolicy?.ConvertName(property.Name) ?? property.Name;
             object? propertyValue = property.GetValue(value);
@@ -155,5 +157,5 @@ public class IgnoredPropertiesJsonConverter<T> : JsonConverter<T>
     /// which includes nullable wrappers and other structs.
     /// </summary>
     private static bool IsSimpleType(Type type) 
-        => type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime) || type == typeof(DateOnly) || type == typeof(DateTimeOffset) || type == typeof(TimeSpan) || type == typeof(Guid);
+        => type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime) || type == typeof(DateOnly) || type == typeof(TimeOnly) || type == typeof(DateTimeOffset) || type == typeof(TimeSpan) || type == typeof(Guid) || type == typeof(Uri) || type == typeof(byte[]);
 }

@@ -20,7 +20,8 @@ public class UserAgentHandler : DelegatingHandler
     }
 
     /// <summary>
-    /// A missing product or file version attribute gives an empty string.
+    /// A missing product attribute gives the assembly's name, a missing file version attribute an
+    /// empty string.
     /// </summary>
     public UserAgentHandler(Assembly assembly)
         : this(GetProduct(assembly), GetVersion(assembly))
@@ -74,7 +75,7 @@ public class UserAgentHandler : DelegatingHandler
     }
 
     private static string GetProduct(Assembly assembly)
-        => assembly.GetCustomAttribute<AssemblyProductAttribute>()?.Product ?? string.Empty;
+        => assembly.GetCustomAttribute<AssemblyProductAttribute>()?.Product ?? assembly.GetName().Name ?? string.Empty;
 
     private static string GetVersion(Assembly assembly)
         => assembly.GetCustomAttribute<AssemblyFileVersionAttribute>()?.Version ?? string.Empty;

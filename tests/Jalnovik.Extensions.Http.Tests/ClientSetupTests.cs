@@ -3,6 +3,7 @@ using Jalnovik.Extensions.Http.Compression;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Http;
 using Microsoft.Extensions.Http.Resilience;
 
 namespace Jalnovik.Extensions.Http.Tests;
@@ -75,5 +76,31 @@ public class ClientSetupTests
             })));
 
         Assert.Equal("hello gzip", await host.CreateClient("api").GetStringAsync("/"));
+    }
+
+    [Fact]
+    public async Task Sockets_handler_of_the_settings_outlives_the_factory_handler_lifetime()
+    {
+        await using var server = await Loopback.StartServerAsync(app => app.MapGet("/", () => "ok"));
+        using var host = await Loopback.StartClientHostAsync(services =>
+        {
+            // A short lifetime in place of the default two minutes; the factory disposes an expired
+            // pipeline once its clients are collected, checking every ten seconds.
+            services.ConfigureAll<HttpClientFactoryOptions>(options => options.HandlerLifetime = TimeSpan.FromSeconds(1));
+            services.AddAndConfigureHttpClients(settings => settings.HttpClientOptions.Add(new HttpClientOptions
+            {
+                Name = "api",
+                HttpClient = new HttpClient { BaseAddress = server.Address() },
+                SocketsHttpHandler = new SocketsHttpHandler(),
+            }));
+        });
+
+        for (var second = 0; second < 14; second++)
+        {
+            Assert.Equal("ok", await host.CreateClient("api").GetStringAsync("/"));
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            await Task.Delay(TimeSpan.FromSeconds(1));
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.Linq.Expressions;
 using System.Net.Http.Headers;
 
 namespace Jalnovik.Extensions.Http.Tests;
@@ -7,6 +8,12 @@ public class ContentTests
     public record Line(string Sku, decimal Price);
 
     public record Order(int Id, string Secret, List<Line> Lines);
+
+    public record Customer(int Id, string Name);
+
+    public record Invoice(int Id, string Name, Customer Customer);
+
+    public record Attachment(string Secret, Dictionary<string, int> Totals, TimeOnly Due, Uri Link, byte[] Data);
 
     [Fact]
     public async Task Json_content_leaves_out_exactly_the_ignored_members()
@@ -18,6 +25,28 @@ public class ContentTests
 
         Assert.Equal("""{"id":1,"lines":[{"sku":"a"},{"sku":"b"}]}""", await content.ReadAsStringAsync());
         Assert.Equal("application/json", content.Headers.ContentType!.MediaType);
+    }
+
+    [Fact]
+    public async Task Json_content_ignores_nested_members_by_their_whole_path()
+    {
+        var invoice = new Invoice(1, "top", new Customer(7, "Ada"));
+        Expression<Func<Invoice, object>> customer = i => i.Customer;
+
+        var content = HttpClientUtils.CreateStringJsonContent(invoice, null, null, "application/json",
+            i => i.Customer.Name, customer.IgnoreMember(i => i.Id));
+
+        Assert.Equal("""{"id":1,"name":"top","customer":{}}""", await content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task Json_content_with_ignored_members_keeps_the_json_form_of_other_values()
+    {
+        var attachment = new Attachment("hidden", new() { ["a"] = 1 }, new TimeOnly(9, 30), new Uri("/files/1", UriKind.Relative), [1, 2]);
+
+        var content = HttpClientUtils.CreateStringJsonContent(attachment, null, null, "application/json", a => a.Secret);
+
+        Assert.Equal("""{"totals":{"a":1},"due":"09:30:00","link":"/files/1","data":"AQI="}""", await content.ReadAsStringAsync());
     }
 
     [Fact]

@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Reflection;
+using System.Reflection.Emit;
 
 namespace Jalnovik.Extensions.Http.Tests;
 
@@ -22,6 +24,7 @@ public class RequestHandlerTests
         { new MultiTenantHandler("tenant"), "x-tenant-id: tenant" },
         { new OptionalHeadersHandler(), "Prefer: return=representation" },
         { new UserAgentHandler("My App", "2.0"), "User-Agent: My-App/2.0 (" },
+        { new UserAgentHandler(AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("NoProduct"), AssemblyBuilderAccess.Run)), "User-Agent: NoProduct (" },
     };
 
     [Theory]
