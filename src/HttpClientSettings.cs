@@ -1,43 +1,59 @@
 using System.ComponentModel.DataAnnotations;
+using System.Linq;
 using Microsoft.Extensions.Options;
+using Jalnovik.Extensions.Configuration;
 
 namespace Jalnovik.Extensions.Http;
+// https://docs.microsoft.com/en-us/dotnet/core/extensions/http-factory
 
-// Source generated from below attribute
-// https://learn.microsoft.com/en-us/dotnet/core/extensions/options-source-generator#options-validation-source-generation
-[OptionsValidator]
-public partial record DefaultHttpClientOptionsValidator : IValidateOptions<DefaultHttpClientOptions>;
-
-public record DefaultHttpClientOptions : IValidatableObject
+public record class HttpClientSettings : IValidatableObject
 {
-    public TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(30);
+    /// <summary>
+    /// Default client options are always present and validated member by member.
+    /// </summary>
+    [ValidateObjectMembers]
+    public DefaultHttpClientOptions DefaultHttpClientOptions { get; set; }
+        = new DefaultHttpClientOptions();
 
     /// <summary>
-    /// Kept within int range because HttpClient rejects a buffer size above int.MaxValue.
+    /// Each client entry is validated in turn.
     /// </summary>
-    public long MaxResponseContentBufferSize { get; set; } = int.MaxValue;
-
-    public bool AddServiceDiscovery { get; set; } = true;
-
-    public HttpResilienceFeatures Features { get; set; } = HttpResilienceFeatures.StandardResilience;
+    [ValidateEnumeratedItems]
+    public IList<HttpClientOptions> HttpClientOptions { get; set; }
+        = new List<HttpClientOptions>();
 
     /// <summary>
-    /// Runs at startup in addition to the generated attribute checks; each failure yields a
-    /// separate result.
+    /// Propagate specific incoming HTTP headers globally
     /// </summary>
-    public IEnumerable<ValidationResult> Validate(ValidationContext validationContext)
+    public IReadOnlyList<string> GlobalPropagateHttpHeaders { get; set; }
+        = Array.Empty<string>();
+
+    /// <summary>
+    /// An empty or null client list is accepted without any error.
+    /// </summary>
+    public IEnumerable<ValidationResult> Validate(
+        ValidationContext validationContext)
     {
-        // Timeouts must lie in 0 to 23:59 inclusive; zero passes this check.
-        var maxTimeout = new TimeSpan(23, 59, 0);
-
-        if (Timeout < TimeSpan.Zero || Timeout > maxTimeout)
+        if (HttpClientOptions is null || HttpClientOptions.Count == 0)
         {
-            yield return new ValidationResult($"Misconfigured: {nameof(Timeout)} must be between {TimeSpan.Zero} and {maxTimeout}.", [nameof(Timeout)]);
+            yield break;
         }
 
-        if (MaxResponseContentBufferSize < 0 || MaxResponseContentBufferSize > int.MaxValue)
+        // Blank or null names are skipped here and left to per-item validation; names compare
+        // case-insensitively, so "Api" and "api" count as duplicates.
+        var duplicateNames = HttpClientOptions
+            .Where(option => !string.IsNullOrWhiteSpace(option?.Name))
+            .Select(option => option.Name!)
+            .GroupBy(name => name, StringComparer.OrdinalIgnoreCase)
+            .Where(group => group.Count() > 1)
+            .Select(group => group.Key)
+            .ToArray();
+
+        if (duplicateNames.Length > 0)
         {
-            yield return new ValidationResult($"Misconfigured: {nameof(MaxResponseContentBufferSize)} must be between {0} and {int.MaxValue}.", [nameof(MaxResponseContentBufferSize)]);
+            yield return new ValidationResult(
+                $"Duplicate HttpClientOptions detected for: {string.Join(", ", duplicateNames)}",
+                new[] { nameof(HttpClientOptions) });
         }
     }
 }
