@@ -72,9 +72,7 @@ public class JalnovikApiJsonContext
                 PropertyMetadataInitializer = _ => ApiJsonResponsePropInit(options),
                 ConstructorParameterMetadataInitializer = ApiJsonResponseCtorParamInit,
                 ConstructorAttributeProviderFactory = static () => typeof(ApiJsonResponse).GetConstructor(
-                    BindingFlags.Instance
-                        | BindingFlags.Public
-                        | BindingFlags.NonPublic,
+                    InstanceMemberBindingFlags,
                     binder: null,
                     Type.EmptyTypes,
                     modifiers: null
@@ -108,7 +106,7 @@ public class JalnovikApiJsonContext
                 NumberHandling = null,
                 PropertyName = "Title",
                 JsonPropertyName = null,
-                AttributeProviderFactory = static () => typeof(ApiJsonResponse).GetProperty("Title", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, binder: null, typeof(string), Type.EmptyTypes, modifiers: null)
+                AttributeProviderFactory = static () => typeof(ApiJsonResponse).GetProperty("Title", InstanceMemberBindingFlags, binder: null, typeof(string), Type.EmptyTypes, modifiers: null)
             };
 
             properties[0] = JsonMetadataServices.CreatePropertyInfo<string>(options, info0Values);
@@ -130,7 +128,7 @@ public class JalnovikApiJsonContext
                 NumberHandling = null,
                 PropertyName = "Succeeded",
                 JsonPropertyName = null,
-                AttributeProviderFactory = static () => typeof(ApiJsonResponse).GetProperty("Succeeded", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, binder: null, typeof(bool), Type.EmptyTypes, modifiers: null)
+                AttributeProviderFactory = static () => typeof(ApiJsonResponse).GetProperty("Succeeded", InstanceMemberBindingFlags, binder: null, typeof(bool), Type.EmptyTypes, modifiers: null)
             };
 
             properties[1] = JsonMetadataServices.CreatePropertyInfo<bool>(options, info1Values);
@@ -150,7 +148,7 @@ public class JalnovikApiJsonContext
                 NumberHandling = null,
                 PropertyName = "Status",
                 JsonPropertyName = null,
-                AttributeProviderFactory = static () => typeof(ApiJsonResponse).GetProperty("Status", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, binder: null, typeof(int), Type.EmptyTypes, modifiers: null)
+                AttributeProviderFactory = static () => typeof(ApiJsonResponse).GetProperty("Status", InstanceMemberBindingFlags, binder: null, typeof(int), Type.EmptyTypes, modifiers: null)
             };
 
             properties[2] = JsonMetadataServices.CreatePropertyInfo<int>(options, info2Values);
@@ -170,7 +168,7 @@ public class JalnovikApiJsonContext
                 NumberHandling = null,
                 PropertyName = "Result",
                 JsonPropertyName = null,
-                AttributeProviderFactory = static () => typeof(ApiJsonResponse).GetProperty("Result", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, binder: null, typeof(object), Type.EmptyTypes, modifiers: null)
+                AttributeProviderFactory = static () => typeof(ApiJsonResponse).GetProperty("Result", InstanceMemberBindingFlags, binder: null, typeof(object), Type.EmptyTypes, modifiers: null)
             };
 
             properties[3] = JsonMetadataServices.CreatePropertyInfo<object?>(options, info3Values);
@@ -190,7 +188,7 @@ public class JalnovikApiJsonContext
                 NumberHandling = null,
                 PropertyName = "Errors",
                 JsonPropertyName = null,
-                AttributeProviderFactory = static () => typeof(ApiJsonResponse).GetProperty("Errors", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, binder: null, typeof(object), Type.EmptyTypes, modifiers: null)
+                AttributeProviderFactory = static () => typeof(ApiJsonResponse).GetProperty("Errors", InstanceMemberBindingFlags, binder: null, typeof(object), Type.EmptyTypes, modifiers: null)
             };
 
             properties[4] = JsonMetadataServices.CreatePropertyInfo<object?>(options, info4Values);
