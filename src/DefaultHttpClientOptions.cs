@@ -37,7 +37,7 @@ public record DefaultHttpClientOptions : IValidatableObject
 
         if (MaxResponseContentBufferSize < 0 || MaxResponseContentBufferSize > int.MaxValue)
         {
-            yield return new ValidationResult($"Misconfigured: {nameof(MaxResponseContentBufferSize)} must be between {0} and {int.MaxValue}.", [nameof(MaxResponseContentBufferSize)]);
+            yield return new ValidationResult($"Misconfigured: {nameof(MaxResponseContentBufferSize)} must be between 0 and {int.MaxValue}.", [nameof(MaxResponseContentBufferSize)]);
         }
     }
 }

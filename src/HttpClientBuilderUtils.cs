@@ -126,7 +126,7 @@ public static class HttpClientBuilderUtils
             // The handler is only added when at least one item is configured; a null or empty
             // Items skips it.
             httpClientBuilder.AddHttpMessageHandler(() =>
-                new HttpRequestOptionInjectorHandler(handlerOptions.Items!));
+                new HttpRequestOptionInjectorHandler(handlerOptions.Items));
         }
     }
 

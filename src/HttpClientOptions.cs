@@ -71,19 +71,17 @@ public class HttpClientOptions : IValidatableObject
 
     public DynamicOptions? HandlerOptions { get; set; }
 
-    public IEnumerable<System.ComponentModel.DataAnnotations.ValidationResult> Validate(
-        System.ComponentModel.DataAnnotations.ValidationContext validationContext)
+    public IEnumerable<ValidationResult> Validate(
+        ValidationContext validationContext)
     {
         if (Name is null)
         {
-            yield return new System.ComponentModel.DataAnnotations
-                .ValidationResult("Misconfigured: Name missing.");
+            yield return new ValidationResult("Misconfigured: Name missing.");
         }
 
         if (HttpClient is null)
         {
-            yield return new System.ComponentModel.DataAnnotations
-                .ValidationResult("Misconfigured: HttpClient missing.");
+            yield return new ValidationResult("Misconfigured: HttpClient missing.");
         }
 
         // Nested handler options add their own errors to this object's list.

@@ -26,8 +26,7 @@ public static partial class IgnoreMemberExtensions
             expression.Body is UnaryExpression { NodeType: ExpressionType.Convert } outer ? outer.Operand : expression.Body,
             ((MemberExpression)(nested.Body is UnaryExpression { NodeType: ExpressionType.Convert } inner ? inner.Operand : nested.Body)).Member.Name);
 
-        var combinedExpr = Expression.Lambda<Func<T, object>>(Expression.Convert(nestedMemberAccess, typeof(object)), parameter);
-        return combinedExpr;
+        return Expression.Lambda<Func<T, object>>(Expression.Convert(nestedMemberAccess, typeof(object)), parameter);
     }
 
     public static Expression<Func<TCollection, object>> IgnoreMember<TCollection, TMember>(

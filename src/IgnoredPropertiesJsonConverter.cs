@@ -38,7 +38,7 @@ public class IgnoredPropertiesJsonConverter<T> : JsonConverter<T>
     }
 
     // Converter currently supports only serialization
-    public override T Read(ref Utf8JsonReader reader, System.Type typeToConvert, JsonSerializerOptions options)
+    public override T Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
         throw new NotImplementedException("This converter currently only supports serialization.");
     }

@@ -24,13 +24,13 @@ public class TypeJsonConverter : JsonConverter<Type>
 
 public class JalnovikJsonConverterFactory : JsonConverterFactory
 {
-    public override bool CanConvert(System.Type typeToConvert)
+    public override bool CanConvert(Type typeToConvert)
     {
         if (typeToConvert.IsEnum)
         {
             return true;
         }
-        if (typeToConvert == (typeof(CultureInfo)))
+        if (typeToConvert == typeof(CultureInfo))
         {
             return true;
         }
@@ -42,7 +42,7 @@ public class JalnovikJsonConverterFactory : JsonConverterFactory
         return false;
     }
 
-    public override JsonConverter CreateConverter(System.Type typeToConvert, JsonSerializerOptions options)
+    public override JsonConverter CreateConverter(Type typeToConvert, JsonSerializerOptions options)
     {
          if (typeToConvert.IsEnum)
         {
