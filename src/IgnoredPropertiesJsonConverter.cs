@@ -72,7 +72,7 @@ public class IgnoredPropertiesJsonConverter<T> : JsonConverter<T>
     {
         MemberExpression { Expression: MemberExpression parent } memberExpression => $"{GetPropertyPath(parent)}.{memberExpression.Member.Name}",
         MemberExpression memberExpression => memberExpression.Member.Name,
-        UnaryExpression { Operand: MemberExpression orMemberExpression } => GetPropertyPath(orMemberExpression),
+        UnaryExpression { Operand: MemberExpression operandMemberExpression } => GetPropertyPath(operandMemberExpression),
         _ => throw new InvalidOperationException("Unsupported expression type for property path."),
     };
 
